@@ -21,7 +21,7 @@ public static class Core {
     /// </summary>
     public static readonly string Home = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "PCPortLauncher");
     public static readonly string Xenia = Path.Combine(App, "xenia_canary.exe");
-    static string SettingsFile { get { return Path.Combine(Home, "settings.xml"); } }
+    static readonly string SettingsFile = Path.Combine(Home, "settings.xml");
     /// <summary>
     /// A missing or unreadable settings file gives the defaults.
     /// </summary>

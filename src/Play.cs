@@ -23,9 +23,9 @@ public static class LauncherPreparation {
     /// </summary>
     public static async Task PreparePlay(string game, Settings settings, string appDir, string home, Action<string> status, string supersampledNotice, Action<string> warn) {
         status("Verificando o jogo / Checking the game...");
-        string storage = Path.Combine(home, "Storage"), cache = Path.Combine(home, "Cache"), config = Path.Combine(appDir, "xenia-canary.config.toml");
+        string storage = Path.Combine(home, "Storage"), cache = Path.Combine(home, "Cache"), config = Path.Combine(appDir, "xenia-canary.config.toml"), emulator = Path.Combine(appDir, "xenia_canary.exe");
         await Core.PrepareXex(game, cache);
-        if (!File.Exists(Path.Combine(appDir, "xenia_canary.exe"))) throw new FileNotFoundException("Emulador não encontrado / Emulator not found: " + Path.Combine(appDir, "xenia_canary.exe"));
+        if (!File.Exists(emulator)) throw new FileNotFoundException("Emulador não encontrado / Emulator not found: " + emulator);
         status("Configurando o emulador / Configuring the emulator...");
         Directory.CreateDirectory(storage);
         var lines = (File.Exists(config) ? File.ReadAllLines(config) : new string[0]).Where(l => !l.TrimStart().StartsWith("content_root") && !l.TrimStart().StartsWith("cache_root")).ToList();
