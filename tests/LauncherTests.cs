@@ -28,14 +28,14 @@ public class LauncherTests {
     static Launcher Open() { var form = new Launcher(); form.Show(); Application.DoEvents(); return form; }
     static string Status(Launcher form) { return ((Label)typeof(Launcher).GetField("status", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(form)).Text; }
     /// <summary>Runs one of the form's jobs to its end on the form's thread; message boxes are answered at once.</summary>
-    static void Job(Launcher form, string job) {
+    static Task Job(Launcher form, string job) {
         var context = SynchronizationContext.Current; SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
         var answer = new System.Windows.Forms.Timer { Interval = 100 };
         answer.Tick += delegate { foreach (Form box in Application.OpenForms.Cast<Form>().Where(f => f != form).ToArray()) box.Close(); }; answer.Start();
         try {
-            var task = (Task)typeof(Launcher).GetMethod(job, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
+            var task = (Task)typeof(Launcher).GetMethod(job, BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, null);
             for (var clock = Stopwatch.StartNew(); !task.IsCompleted && clock.Elapsed.TotalSeconds < 60; Thread.Sleep(10)) Application.DoEvents();
-            Assert.True(task.IsCompleted, job + " did not finish");
+            Assert.True(task.IsCompleted, job + " did not finish"); return task;
         } finally { answer.Dispose(); SynchronizationContext.SetSynchronizationContext(context); }
     }
     static string Shell(string command) {
@@ -132,6 +132,9 @@ public class LauncherTests {
         Assert.Equal(new[] { "--fullscreen=true", "--draw_resolution_scale_x=2", "--draw_resolution_scale_y=2", "--postprocess_antialiasing=fxaa_extreme", "--postprocess_scaling_and_sharpening=cas",
             "--postprocess_dither=false", "--internal_display_resolution=17", "--internal_display_resolution_x=1920", "--internal_display_resolution_y=1080", Path.Combine(game, "default.xex") }, File.ReadAllLines(args));
         Assert.Contains("content_root = '" + Path.Combine(Core.Home, "Storage") + "'", File.ReadAllLines(Path.Combine(Core.App, "xenia-canary.config.toml")));
+        // A direct start that cannot launch shows the window again and hands the error to its caller.
+        All(form).OfType<TextBox>().Single().Text = Temp();
+        Assert.True(Job(form, "StartDirect").IsFaulted); Assert.True(form.Visible);
         File.Delete(Core.Xenia); form.Close();
     }
 
