@@ -62,7 +62,7 @@ public sealed class XboxIso {
             string path = Path.GetFullPath(Path.Combine(folder, name));
             // The separator is appended so that a sibling folder whose name starts with the root
             // name does not pass.
-            if (!path.StartsWith(root + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unsafe ISO path");
+            if (!path.StartsWith(root.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new InvalidDataException("Unsafe ISO path");
             if ((attr & 0x10) != 0) { Directory.CreateDirectory(path); Scan(file, bytes, path, depth + 1); }
             else { long source = partition + (long)file * 2048; if (source < 0 || source > input.Length - bytes) throw new InvalidDataException("Truncated ISO file"); files.Add(new Entry { Path = path, Offset = source, Size = bytes }); total += bytes; }
             // Child links count 4-byte units, so a link of 3 points at table byte 12; a zero link
