@@ -33,7 +33,7 @@ public static class Core {
         using (var output = File.Create(SettingsFile)) new XmlSerializer(typeof(Settings)).Serialize(output, settings);
     }
     public static string Quote(string value) { return "\"" + value + "\""; }
-    public static string Path2(string name) { return Path.Combine(App, name); }
+    public static string AppFile(string name) { return Path.Combine(App, name); }
     /// <summary>
     /// The newest file in the launcher's folder that matches the pattern, or null.
     /// </summary>

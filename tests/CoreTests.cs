@@ -55,7 +55,7 @@ public class CoreTests {
 
     [Fact]
     public void LatestPicksTheNewestMatchingFile() {
-        string old = Core.Path2("LatestProbe_a.tmp"), fresh = Core.Path2("LatestProbe_b.tmp");
+        string old = Core.AppFile("LatestProbe_a.tmp"), fresh = Core.AppFile("LatestProbe_b.tmp");
         File.WriteAllText(old, ""); File.WriteAllText(fresh, ""); File.SetLastWriteTimeUtc(fresh, DateTime.UtcNow.AddDays(-1)); File.SetLastWriteTimeUtc(old, DateTime.UtcNow.AddDays(-2));
         Assert.Equal(fresh, Core.Latest("LatestProbe_*.tmp"));
         File.Delete(old); File.Delete(fresh);
