@@ -14,8 +14,8 @@ public static class Program {
         }
         Application.EnableVisualStyles(); Application.SetCompatibleTextRenderingDefault(false);
         var form = new Launcher();
-        bool setup = Path.GetFileNameWithoutExtension(Application.ExecutablePath).Equals("Naruto", StringComparison.OrdinalIgnoreCase);
-        if (setup) { form.Opacity = 0; form.ShowInTaskbar = false; form.Shown += async delegate { await form.StartDirect(); }; }
+        bool directStart = Path.GetFileNameWithoutExtension(Application.ExecutablePath).Equals("Naruto", StringComparison.OrdinalIgnoreCase);
+        if (directStart) { form.Opacity = 0; form.ShowInTaskbar = false; form.Shown += async delegate { await form.StartDirect(); }; }
         else if (args.Length > 0 && args[0].StartsWith("--preview=")) { string output = args[0].Substring(10); form.Shown += delegate { var timer = new Timer { Interval = 700 }; timer.Tick += delegate { timer.Stop(); using (var bitmap = new Bitmap(form.Width, form.Height)) { using (var graphics = Graphics.FromImage(bitmap)) graphics.CopyFromScreen(form.Location, Point.Empty, form.Size); bitmap.Save(output, System.Drawing.Imaging.ImageFormat.Png); } form.Close(); }; timer.Start(); }; }
         Application.Run(form);
     }
