@@ -33,8 +33,8 @@ public sealed class XboxIso {
             if (current < 0 || current > table.Length - 14 || !entries.Add(current)) throw new InvalidDataException("Invalid ISO directory entry");
             // An entry whose first word is 0xFFFF is skipped, and no children are followed from
             // it.
-            ushort word = BitConverter.ToUInt16(table, current); if (word == 0xFFFF) continue;
-            ushort left = BitConverter.ToUInt16(table, current), right = BitConverter.ToUInt16(table, current + 2);
+            ushort left = BitConverter.ToUInt16(table, current); if (left == 0xFFFF) continue;
+            ushort right = BitConverter.ToUInt16(table, current + 2);
             uint file = BitConverter.ToUInt32(table, current + 4), bytes = BitConverter.ToUInt32(table, current + 8);
             byte attr = table[current + 12], length = table[current + 13];
             if (length == 0 || current + 14 + length > table.Length) throw new InvalidDataException("Invalid ISO name");
