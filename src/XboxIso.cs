@@ -80,8 +80,8 @@ public sealed class XboxIso {
                 self.input.Position = entry.Offset; self.log.WriteLine(Path.GetFileName(entry.Path) + " " + entry.Size);
                 // CreateNew throws if the file already exists, so two entries with the same path
                 // never overwrite each other.
-                using (var output_file = new FileStream(entry.Path, FileMode.CreateNew, FileAccess.Write)) { long remaining = entry.Size;
-                    while (remaining > 0) { int read = self.input.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining)); if (read == 0) throw new EndOfStreamException(); output_file.Write(buffer, 0, read); remaining -= read; self.done += read;
+                using (var outputFile = new FileStream(entry.Path, FileMode.CreateNew, FileAccess.Write)) { long remaining = entry.Size;
+                    while (remaining > 0) { int read = self.input.Read(buffer, 0, (int)Math.Min(buffer.Length, remaining)); if (read == 0) throw new EndOfStreamException(); outputFile.Write(buffer, 0, read); remaining -= read; self.done += read;
                         // Progress is reported at most every 150 ms; 50 of 200 bytes done gives
                         // 25%.
                         if (clock.ElapsedMilliseconds > 150) { self.progress.Report("Instalação / Installation · Naruto: Rise of a Ninja · " + (self.total == 0 ? 100 : self.done * 100 / self.total) + "%"); clock.Restart(); } } }
